@@ -101,16 +101,15 @@ namespace ROAM.OAuth
 				if (b != '\n')
 				{
 					line.Append((char)b);
+					continue;
 				}
-				else if (line.ToString().Trim() == "")
+				string text = line.ToString().Trim();
+				if (text == "")
 				{
 					break;
 				}
-				else
-				{
-					lines.Add(line.ToString().Trim());
-					line.Clear();
-				}
+				lines.Add(text);
+				line.Clear();
 			}
 			return lines;
 		}
