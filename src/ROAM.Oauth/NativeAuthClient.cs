@@ -82,8 +82,8 @@ namespace ROAM.OAuth
 			{
 				try
 				{
-					IEnumerable<IAccount> account = await app.GetAccountsAsync();
-					return (await GetAuthenticationResultWithRetries(cancellationToken, async () => await app.AcquireTokenSilent(scopes, account.FirstOrDefault()).ExecuteAsync(cancellationToken))).AccessToken;
+					IEnumerable<IAccount> accounts = await app.GetAccountsAsync();
+					return (await GetAuthenticationResultWithRetries(cancellationToken, async () => await app.AcquireTokenSilent(scopes, accounts.FirstOrDefault()).ExecuteAsync(cancellationToken))).AccessToken;
 				}
 				catch (MsalUiRequiredException) { }
 				catch (Exception)
