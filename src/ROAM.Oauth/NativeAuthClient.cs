@@ -119,9 +119,8 @@ namespace ROAM.OAuth
 				{
 					if (exc.StatusCode != 429 && exc.StatusCode < 500)
 						throw;
-					var span = exc.Headers?.RetryAfter?.Delta;
-					var timeSpan = !span.HasValue ? 1.0 : span.GetValueOrDefault().TotalSeconds;
-					await Task.Delay(TimeSpan.FromSeconds(timeSpan), cancellationToken);
+					var retryAfter = exc.Headers?.RetryAfter?.Delta ?? TimeSpan.FromSeconds(1);
+					await Task.Delay(retryAfter, cancellationToken);
 				}
 			}
 		}
